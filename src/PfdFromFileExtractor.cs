@@ -44,7 +44,7 @@ namespace HysysPfdExtractor
             // The timeout is halved because it is used twice: once as the watchdog delay before a
             // forced kill, and again as the wait for the killed process to exit. For example,
             // 210000 gives 105000 ms for each step, so the combined worst case stays near the
-            // value passed in.
+            // value passed in. The same half also bounds GetXml's wait for the solver.
             timeOut = timeout / 2;
             if (startHysysApp)
             {
@@ -111,7 +111,13 @@ namespace HysysPfdExtractor
             object curCase = null;
             if (!OpenCaseFile(fnCase, ref curCase)) return false;
 
-            if (!GetXmlFromCase(curCase, ref xml)) return false;
+            if (!GetXmlFromCase(curCase, ref xml))
+            {
+                string err = _err;
+                CloseCase(curCase);
+                _err = err;
+                return false;
+            }
 
             if (!CloseCase(curCase)) return false;
 
@@ -142,6 +148,7 @@ namespace HysysPfdExtractor
             }
             catch (Exception ex)
             {
+                TryCloseCase(curCase);
                 _err = "Error while Save case: " + ex.Message;
                 return false;
             }
@@ -465,15 +472,21 @@ namespace HysysPfdExtractor
             object xmlObj = null;
             try
             {
-                // This polls once per second until the solver reports idle, with no upper bound on
-                // the wait. If the Solver or IsSolving values come back null, the case is treated
-                // as not solving and the XML is read straight away.
+                // This polls once per second until the solver reports idle, for up to timeOut ms.
+                // If the Solver or IsSolving values come back null, the case is treated as not
+                // solving and the XML is read straight away.
+                var deadline = DateTime.UtcNow.AddMilliseconds(timeOut);
                 while (true)
                 {
                     if (!IsSolving(simCase))
                     {
                         xmlObj = simCase.GetType().InvokeMember("GetXMLForCase", System.Reflection.BindingFlags.InvokeMethod, null, simCase, null);
                         break;
+                    }
+                    if (DateTime.UtcNow > deadline)
+                    {
+                        _err = "Timed out waiting for the solver of the case";
+                        return false;
                     }
                     Thread.Sleep(1000);
                 }
@@ -578,8 +591,10 @@ namespace HysysPfdExtractor
             var version = GetCandidateProgId(majorVer, minorVer);
             try
             {
-                var hve = Registry.ClassesRoot.OpenSubKey(version);
-                ret = hve != null;
+                using (var hve = Registry.ClassesRoot.OpenSubKey(version))
+                {
+                    ret = hve != null;
+                }
             }
             catch (Exception ex)
             {

@@ -134,6 +134,9 @@ namespace HysysStandIn
 
     public class Solver
     {
-        public bool IsSolving => false;
+        // A test sets this to stand for a case whose solve never ends
+        public static bool KeepsSolving { get; set; }
+
+        public bool IsSolving => KeepsSolving;
     }
 }

@@ -54,6 +54,28 @@ namespace HysysPfdExtractor.Tests
         }
 
         [Fact]
+        public void GetXmlGivesUpOnCaseThatKeepsSolving()
+        {
+            var path = WriteCase("plant.hsc", "<pfd/>");
+            using (var extractor = new PfdFromFileExtractor(true, 6000))
+            {
+                Solver.KeepsSolving = true;
+                try
+                {
+                    string xml = null;
+                    var getXml = Task.Run(() => extractor.GetXml(path, ref xml));
+                    Assert.True(getXml.Wait(10000));
+                    Assert.False(getXml.Result);
+                    Assert.StartsWith("Timed out", extractor.Err);
+                }
+                finally
+                {
+                    Solver.KeepsSolving = false;
+                }
+            }
+        }
+
+        [Fact]
         public void SaveClearsReadOnly()
         {
             var path = WriteCase("plant.hsc", "<pfd/>");
