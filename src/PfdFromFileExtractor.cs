@@ -246,10 +246,10 @@ namespace HysysPfdExtractor
                     string path = null;
                     // This reads the 32-bit registry view under Wow6432Node, where the setup key
                     // is looked up.
-                    RegistryKey installed_versions = Registry.LocalMachine.OpenSubKey(AspenSetup);
-                    if (installed_versions != null)
+                    RegistryKey setupKey = Registry.LocalMachine.OpenSubKey(AspenSetup);
+                    if (setupKey != null)
                     {
-                        path = installed_versions.GetValue("ASPENROOT") as string;
+                        path = setupKey.GetValue("ASPENROOT") as string;
                         if (path != null)
                         {
                             // To ensure that the path is ending with the '\' actual should have not been null but anyway precaution taken!
@@ -588,12 +588,12 @@ namespace HysysPfdExtractor
         private static bool? DoesHysysVersionExist(int majorVer, int minorVer)
         {
             bool? ret = null;
-            var version = GetCandidateProgId(majorVer, minorVer);
+            var progId = GetCandidateProgId(majorVer, minorVer);
             try
             {
-                using (var hve = Registry.ClassesRoot.OpenSubKey(version))
+                using (var progIdKey = Registry.ClassesRoot.OpenSubKey(progId))
                 {
-                    ret = hve != null;
+                    ret = progIdKey != null;
                 }
             }
             catch (Exception ex)
