@@ -278,11 +278,9 @@ namespace HysysPfdExtractor
                 try
                 {
                     List<int> preHysysProcessIds = GetCurHysysProcessIds();
-                    string curHysysVersion;
-                    Type type;
                     try
                     {
-                        curHysysVersion = GetLatestHysysVersion();
+                        string curHysysVersion = GetLatestHysysVersion();
                         if (string.IsNullOrEmpty(curHysysVersion)) return false;
 
                         // The ProgId has the form "Hysys.Application.NewInstance.V" plus a
@@ -291,7 +289,7 @@ namespace HysysPfdExtractor
                         string sProgId = _CProgIdBase + curHysysVersion;
                         // With throwOnError set to true, a missing ProgId raises an exception and
                         // is reported as a creation error, not as a null type.
-                        type = Type.GetTypeFromProgID(sProgId, true);
+                        Type type = Type.GetTypeFromProgID(sProgId, true);
                         _app = Activator.CreateInstance(type);
                         _hysysAppType = _app.GetType();
                         // SetAppToNotVisible fails only when _app is null. A failure to hide the
